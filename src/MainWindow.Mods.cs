@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
 using SelsaTor.Models;
+using SelsaTor.Services;
 
 namespace SelsaTor;
 

@@ -76,7 +76,7 @@ public sealed class DistributionUpdate
         // Null means the pack must be downloaded: it changed, has no recorded list, has an empty
         // list, or any listed file is missing on disk.
         if (_changed.Contains(id) || !_previousFiles.TryGetValue(id, out var files) || files.Count == 0) return null;
-        return files.All(path => File.Exists(InstallationStorage.ChildPath(_gamePath, path, requireExisting: false)))
+        return files.All(path => File.Exists(InstallationStorage.ChildPath(_gamePath, path)))
             ? files.OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToList()
             : null;
     }
@@ -133,7 +133,7 @@ public sealed class DistributionUpdate
         {
             // A protected file that already exists is never replaced, so it never forces a
             // download.
-            if (isProtected(path) && File.Exists(InstallationStorage.ChildPath(_gamePath, path, requireExisting: false))) continue;
+            if (isProtected(path) && File.Exists(InstallationStorage.ChildPath(_gamePath, path))) continue;
             var newOwner = Owner(path, false);
             if (newOwner.Incomplete) needed.Add(newOwner.Owner!);
             else if (newOwner.Owner != null && !_prepared.ContainsKey(newOwner.Owner))
@@ -141,7 +141,7 @@ public sealed class DistributionUpdate
                 var oldOwner = Owner(path, true);
                 // Download only when ownership moved, the old owner is unknown, or the file is
                 // missing; an unchanged owner with the file present needs nothing.
-                if (oldOwner.Incomplete || oldOwner.Owner != newOwner.Owner || !File.Exists(InstallationStorage.ChildPath(_gamePath, path, requireExisting: false)))
+                if (oldOwner.Incomplete || oldOwner.Owner != newOwner.Owner || !File.Exists(InstallationStorage.ChildPath(_gamePath, path)))
                     needed.Add(newOwner.Owner);
             }
         }
@@ -175,14 +175,14 @@ public sealed class DistributionUpdate
             if (relative.Equals(".zaltevo-packages.json", StringComparison.OrdinalIgnoreCase) ||
                 relative.Equals("zaltevo.version", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Un pack ne peut pas remplacer le suivi d'installation.");
-            var target = InstallationStorage.ChildPath(_gamePath, relative, requireExisting: true);
+            var target = InstallationStorage.ChildPath(_gamePath, relative);
             if (isProtected(relative) && File.Exists(target)) continue;
             var owner = Owner(relative, false);
             if (owner.Incomplete) throw new InvalidDataException("Inventaire du pack incomplet.");
             if (owner.Owner == null) deletions.Add(target);
             else if (_prepared.TryGetValue(owner.Owner, out var prepared))
             {
-                var source = InstallationStorage.ChildPath(prepared.Directory, relative, requireExisting: false);
+                var source = InstallationStorage.ChildPath(prepared.Directory, relative);
                 if (!File.Exists(source)) throw new InvalidDataException($"Fichier préparé absent : {relative}.");
                 installs.Add((source, target));
             }
@@ -212,7 +212,7 @@ public sealed class DistributionUpdate
         // that is not empty; the root itself is never removed.
         while (!string.Equals(directory, root, StringComparison.OrdinalIgnoreCase))
         {
-            var safe = InstallationStorage.ChildPath(root, Path.GetRelativePath(root, directory), requireExisting: false);
+            var safe = InstallationStorage.ChildPath(root, Path.GetRelativePath(root, directory));
             if (!Directory.Exists(safe) || Directory.EnumerateFileSystemEntries(safe).Any()) return;
             Directory.Delete(safe);
             directory = Path.GetDirectoryName(safe)!;

@@ -1,0 +1,8 @@
+namespace SelsaTor.Services;
+
+public enum ServerAvailability
+{
+    Unknown,
+    Online,
+    Offline
+}
