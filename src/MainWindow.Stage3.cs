@@ -374,20 +374,20 @@ await RefreshLauncherStateAsync();
 
         var root=new Border
         {
-            CornerRadius=new CornerRadius(5),BorderBrush=Brush("#9B7040"),BorderThickness=new Thickness(1),
-            Background=Brush("#F20A0706"),Padding=new Thickness(1)
+            CornerRadius=new CornerRadius(5),BorderBrush=CreateBrush("#9B7040"),BorderThickness=new Thickness(1),
+            Background=CreateBrush("#F20A0706"),Padding=new Thickness(1)
         };
         var grid=new Grid{Margin=new Thickness(22,16,22,22)};grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(40)});grid.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(52)});grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(24)});grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(48)});
         var headerGrid=new Grid();headerGrid.ColumnDefinitions.Add(new ColumnDefinition());headerGrid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(34)});
-        var title=new TextBlock{Text="ACCÈS ZALTEVO V2 — ALPHA",FontFamily=(FontFamily)FindResource("WarFont"),FontSize=19,FontWeight=FontWeights.Black,Foreground=Brush("#E8B866"),VerticalAlignment=VerticalAlignment.Center};
-        var closeIcon=new TextBlock{Text="✕",FontFamily=(FontFamily)FindResource("WarFont"),FontSize=17,FontWeight=FontWeights.Bold,Foreground=Brush("#AFA08B"),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};
+        var title=new TextBlock{Text="ACCÈS ZALTEVO V2 — ALPHA",FontFamily=(FontFamily)FindResource("WarFont"),FontSize=19,FontWeight=FontWeights.Black,Foreground=CreateBrush("#E8B866"),VerticalAlignment=VerticalAlignment.Center};
+        var closeIcon=new TextBlock{Text="✕",FontFamily=(FontFamily)FindResource("WarFont"),FontSize=17,FontWeight=FontWeights.Bold,Foreground=CreateBrush("#AFA08B"),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};
         var close=new Button{Content=closeIcon,Background=Brushes.Transparent,BorderThickness=new Thickness(0),Padding=new Thickness(0),Cursor=System.Windows.Input.Cursors.Hand,Focusable=false};
-        close.MouseEnter+=(_,_)=>closeIcon.Foreground=Brush("#E8B866");
-        close.MouseLeave+=(_,_)=>closeIcon.Foreground=Brush("#AFA08B");
+        close.MouseEnter+=(_,_)=>closeIcon.Foreground=CreateBrush("#E8B866");
+        close.MouseLeave+=(_,_)=>closeIcon.Foreground=CreateBrush("#AFA08B");
         close.Click+=(_,_)=>dialog.DialogResult=false;Grid.SetColumn(close,1);
         headerGrid.Children.Add(title);headerGrid.Children.Add(close);
-        var prompt=new TextBlock{Text="MOT DE PASSE ALPHA",FontFamily=(FontFamily)FindResource("WarFont"),FontSize=14,FontWeight=FontWeights.Bold,Foreground=Brush("#D6B06A"),Margin=new Thickness(0,12,0,8)};Grid.SetRow(prompt,1);
-        var box=new PasswordBox{Height=44,Padding=new Thickness(12,7,12,7),FontFamily=new FontFamily("Segoe UI"),FontSize=17,Foreground=Brush("#FFF1C7"),Background=Brush("#140E0A"),BorderBrush=Brush("#765536"),BorderThickness=new Thickness(1),CaretBrush=Brush("#E8B866"),VerticalContentAlignment=VerticalAlignment.Center};Grid.SetRow(box,2);
+        var prompt=new TextBlock{Text="MOT DE PASSE ALPHA",FontFamily=(FontFamily)FindResource("WarFont"),FontSize=14,FontWeight=FontWeights.Bold,Foreground=CreateBrush("#D6B06A"),Margin=new Thickness(0,12,0,8)};Grid.SetRow(prompt,1);
+        var box=new PasswordBox{Height=44,Padding=new Thickness(12,7,12,7),FontFamily=new FontFamily("Segoe UI"),FontSize=17,Foreground=CreateBrush("#FFF1C7"),Background=CreateBrush("#140E0A"),BorderBrush=CreateBrush("#765536"),BorderThickness=new Thickness(1),CaretBrush=CreateBrush("#E8B866"),VerticalContentAlignment=VerticalAlignment.Center};Grid.SetRow(box,2);
         var buttons=new Grid();buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(14)});buttons.ColumnDefinitions.Add(new ColumnDefinition());
         var cancel=CreateSimpleButton("Annuler",true);var ok=CreateSimpleButton("Confirmer",false);Grid.SetColumn(ok,2);ok.MouseLeftButtonUp+=(_,_)=>{if(!string.IsNullOrWhiteSpace(box.Password))dialog.DialogResult=true;};
         cancel.MouseLeftButtonUp+=(_,_)=>dialog.DialogResult=false;

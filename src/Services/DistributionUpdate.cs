@@ -8,7 +8,7 @@ public sealed class DistributionUpdate
     /// Order is precedence: a later layer overrides an earlier one for the same path, so Owner
     /// walks this list in reverse to find the topmost owner.
     /// </summary>
-    private static readonly string[] Layers = ["base", "music", "mods", "admin"];
+    public static readonly string[] Layers = ["base", "music", "mods", "admin"];
 
     private readonly string _gamePath;
     private readonly string _channel;
