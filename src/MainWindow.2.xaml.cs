@@ -39,8 +39,13 @@ namespace SelsaTor
 
                     var root = workspace?.Root ?? GetRootPath();
                     var gamePath = InstallationStorage.GamePath(root, "Valheim", false);
-                    // Without the game executable the method returns false with no status message.
-                    if (!File.Exists(Path.Combine(gamePath, "valheim.exe"))) return false;
+                    // Without the game executable the method returns false with a status message.
+                    if (!File.Exists(Path.Combine(gamePath, "valheim.exe")))
+                    {
+                        HideProgress();
+                        SetClientStatus("MODS ADMIN", "Valheim n'est pas installé.", false);
+                        return false;
+                    }
 
                     if (workspace == null)
                         workspace = await OpenWorkspaceAsync(root);

@@ -195,6 +195,7 @@ public partial class MainWindow
             }
             catch
             {
+                modsNeedUpdate=true;
             }
             if(gameNeedsUpdate||modsNeedUpdate||hdPackNeedsInstall)
             {
