@@ -64,7 +64,7 @@ namespace SelsaTor
                         .Select((dependency, index) => CreateAdminModDownload(dependency, index, downloadsPath))
                         .ToList();
                     var progress = await CreateDownloadProgressContextAsync(
-                        downloads.Select(download => download.Item2));
+                        downloads.Select(download => download.Url));
                     var completedDownloads = 0;
                     // At most four downloads run at once. Release sits in finally so a failed
                     // download frees its slot and the others can still proceed.
@@ -75,7 +75,7 @@ namespace SelsaTor
                         await downloadGate.WaitAsync();
                         try
                         {
-                            await DownloadFileAtomicAsync(download.Item2, download.Item3, progress);
+                            await DownloadFileAtomicAsync(download.Url, download.ZipPath, progress);
                             // Tasks finish in any order, so the counter is bumped atomically and
                             // each status line reports the count at the moment that task
                             // completed.
@@ -123,10 +123,7 @@ namespace SelsaTor
                             Version = GetPackageVersionKey(modPackage),
                             InstalledFiles = installedFiles
                         };
-                        // The workspace is copied to a local variable before it is captured by the
-                        // lambda.
-                        var currentWorkspace = workspace;
-                        await RunLowPriorityIoAsync(() => currentWorkspace.DeleteFile(zipPath));
+                        await RunLowPriorityIoAsync(() => workspace.DeleteFile(zipPath));
                     }
 
                     await RunLowPriorityIoAsync(() => CompleteAdminModsInstall(root, gamePath, state));

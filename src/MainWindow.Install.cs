@@ -45,7 +45,7 @@ public partial class MainWindow
         if(workspace==null) return;
         try
         {
-            await RunLowPriorityIoAsync(new Action(workspace.Close));
+            await RunLowPriorityIoAsync(workspace.Close);
         }
         catch(Exception ex) when(ex is IOException||ex is UnauthorizedAccessException)
         {

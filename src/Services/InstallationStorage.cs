@@ -322,9 +322,8 @@ public static class InstallationStorage
                 var relative = Path.Combine("Downloads", installerName + suffix);
                 Run(() => DeleteFile(ChildPath(root, relative, allowLeafLink: true)), relative);
             }
-        foreach (var folder in new[] { "Downloads/Mods", "Downloads/AdminMods", "Downloads/HdPack", "Downloads/Distributions/concours", "Downloads/Distributions/alpha" })
+        foreach (var relative in new[] { "Downloads/Mods", "Downloads/AdminMods", "Downloads/HdPack", "Downloads/Distributions/concours", "Downloads/Distributions/alpha" })
         {
-            var relative = folder;
             Run(() =>
             {
                 var path = ChildPath(root, relative.Replace('/', Path.DirectorySeparatorChar));
@@ -337,9 +336,8 @@ public static class InstallationStorage
         }
         // Children are listed before their parents, so "Downloads/Distributions" empties before
         // "Downloads" is checked.
-        foreach (var emptyDirectory in new[] { "Downloads/Distributions", "Downloads", "Backups/Protected", "Backups", "Cache/Transient" })
+        foreach (var relative in new[] { "Downloads/Distributions", "Downloads", "Backups/Protected", "Backups", "Cache/Transient" })
         {
-            var relative = emptyDirectory;
             Run(() =>
             {
                 var path = ChildPath(root, relative.Replace('/', Path.DirectorySeparatorChar));
